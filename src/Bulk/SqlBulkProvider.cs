@@ -1,0 +1,201 @@
+using System;
+using System.Data;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using RALDAZA.Common.Core;
+using ErrorOr;
+using Microsoft.Data.SqlClient;
+
+namespace RALDAZA.Common.Data.Bulk;
+
+/// <summary>
+/// Inserts DataTable rows into SQL Server through a SqlDataAdapter, which runs one parameterized
+/// INSERT per row.
+/// </summary>
+internal class SqlBulkProvider : BulkProviderBase, IBulkProvider
+{
+    private static async Task<ErrorOr<Success>> InternalBulkInsertAsync(SqlConnection connection, DataTable table, 
+        string tableName, int batchSize = 1000,
+        SqlTransaction? transaction = null, CancellationToken cancellationToken = default)
+    {
+        try
+        {
+            await connection.TryOpenAsync(cancellationToken);
+
+            //Modify column naming to allow insertion of SQL reserved words
+            var colNames = table.Columns.Cast<DataColumn>().Select(c => c.ColumnName).ToList();
+            // Brackets let column names that are reserved words be used.
+            colNames = colNames.ConvertAll(c => $"[{c}]");
+
+            // Parameter names are built from the bracketed names, so column Id gives the parameter
+            // "@[Id]".
+            var cmd = new SqlCommand($"INSERT INTO [{tableName}]({string.Join(",", colNames)}) " +
+                                     $"VALUES ({string.Join(",", colNames.Select(c => $"@{c}"))})", connection);
+            await using (cmd)
+            {
+
+                cmd.Transaction = transaction;
+                cmd.CommandType = CommandType.Text;
+
+                //Create sql parameters
+                foreach (var col in colNames)
+                {
+                    // Every column is bound as NVarChar, so the server converts each value to the
+                    // column's real type.
+                    cmd.Parameters.Add($"@{col}", SqlDbType.NVarChar);
+                }
+
+                var procSql = new SqlDataAdapter
+                {
+                    InsertCommand = cmd
+                };
+
+                // The adapter sends only rows whose state is Added. Rows in any other state are
+                // skipped and so make the count differ from Rows.Count.
+                var err = procSql.Update(table);
+                //Check number of rows affected
+                var isProcessed = !table.GetErrors().Any() && err == table.Rows.Count;
+
+                if (isProcessed)
+                    return Result.Success;
+
+                // Row errors set by the adapter stay on the DataTable after this returns.
+                return Error.Failure(
+                    $"UpdateRow Insert Failure: @tableName: {tableName} RowError: {string.Join(",", table.GetErrors().Select(x => x.RowError))}", 
+                    $"Updated {err} rows out of {table.Rows.Count}");
+            }
+        }
+        catch (Exception ex)
+        {
+            return ex.ToError($"BulkInsertAsync Failure: @tableName: {table} @batchSize: {batchSize} @transaction: {transaction != null}");
+        }
+    }
+
+    /// <summary>
+    /// Accepts only a SqlConnection. With no transaction given it creates and commits its own; a
+    /// caller's transaction is left to the caller.
+    /// </summary>
+    public override async Task<ErrorOr<Success>> BulkInsertAsync(IDbConnection connection, DataTable table, string tableName, int batchSize = 1000, IDbTransaction? transaction = null,
+        CancellationToken cancellationToken = default)
+    {
+        if (connection is SqlConnection sqlCnn)
+        {
+            if (transaction == null)
+            {
+                await using var sqlTrans =
+                    (SqlTransaction)await sqlCnn.BeginTransactionAsync(cancellationToken);
+
+                var result = await InternalBulkInsertAsync(sqlCnn, table, tableName, batchSize, sqlTrans, cancellationToken);
+                if (result.IsError)
+                {
+                    await sqlTrans.RollbackAsync(cancellationToken);
+                    return result.Errors;
+                }
+
+                await sqlTrans.CommitAsync(cancellationToken);
+
+                return Result.Success;
+            }
+
+            if (transaction is SqlTransaction bulkSql)
+            {
+                return await InternalBulkInsertAsync(sqlCnn, table, tableName, batchSize, bulkSql, cancellationToken);
+            }
+
+            return Error.Failure("BulkInsertAsync Failure", "Transaction and Connection type mismatched");
+        }
+
+        return Error.Failure("BulkInsertAsync Failure", "Connection type is not supported");
+    }
+
+    /// <summary>
+    /// It builds the same per-row INSERT as InternalBulkInsertAsync and has no update step, so
+    /// existing keys are not updated here.
+    /// </summary>
+    private async Task<ErrorOr<Success>> InternalBulkMergeAsync(SqlConnection connection, DataTable table, string tableName, 
+        int batchSize = 1000, SqlTransaction? transaction = null, 
+        CancellationToken cancellationToken = default)
+    {
+        try
+        {
+            await connection.TryOpenAsync(cancellationToken);
+
+            //Modify column naming to allow insertion of SQL reserved words
+            var colNames = table.Columns.Cast<DataColumn>().Select(c => c.ColumnName).ToList();
+            colNames = colNames.ConvertAll(c => $"[{c}]");
+
+            var cmd = new SqlCommand($"INSERT INTO [{tableName}]({string.Join(",", colNames)}) " +
+                                     $"VALUES ({string.Join(",", colNames.Select(c => $"@{c}"))})", connection);
+
+            await using (cmd)
+            {
+                cmd.Transaction = transaction;
+                cmd.CommandType = CommandType.Text;
+
+
+                //Create sql parameters
+                foreach (var col in colNames)
+                {
+                    cmd.Parameters.Add($"@{col}", SqlDbType.NVarChar);
+                }
+
+                var procSql = new SqlDataAdapter
+                {
+                    InsertCommand = cmd
+                };
+
+                var err = procSql.Update(table);
+                //Check number of rows affected
+                var isProcessed = !table.GetErrors().Any() && err == table.Rows.Count;
+
+                if (isProcessed)
+                    return Result.Success;
+
+                return Error.Failure(
+                    $"UpdateRow Insert Failure: @tableName: {tableName} RowError: {string.Join(",", table.GetErrors().Select(x => x.RowError))}", 
+                    $"Updated {err} rows out of {table.Rows.Count}");
+            }
+        }
+        catch (Exception ex)
+        {
+            return ex.ToError($"BulkMergeAsync Failure: @tableName: {table} @batchSize: {batchSize} @transaction: {transaction != null}");
+        }
+    }
+
+    /// <summary>
+    /// Uses the same transaction rules as BulkInsertAsync.
+    /// </summary>
+    public override async Task<ErrorOr<Success>> BulkMergeAsync(IDbConnection connection, DataTable table, string tableName, int batchSize = 1000, IDbTransaction? transaction = null,
+        CancellationToken cancellationToken = default)
+    {
+        if (connection is SqlConnection sqlCnn)
+        {
+            if (transaction == null)
+            {
+                await using var sqlTrans =
+                    (SqlTransaction)await sqlCnn.BeginTransactionAsync(cancellationToken);
+
+                var result = await InternalBulkMergeAsync(sqlCnn, table, tableName, batchSize, sqlTrans, cancellationToken);
+                if (result.IsError)
+                {
+                    await sqlTrans.RollbackAsync(cancellationToken);
+                    return result.Errors;
+                }
+
+                await sqlTrans.CommitAsync(cancellationToken);
+
+                return Result.Success;
+            }
+
+            if (transaction is SqlTransaction bulkSql)
+            {
+                return await InternalBulkMergeAsync(sqlCnn, table, tableName, batchSize, bulkSql, cancellationToken);
+            }
+
+            return Error.Failure("BulkMergeAsync Failure", "Transaction and Connection type mismatched");
+        }
+
+        return Error.Failure("BulkMergeAsync Failure", "Connection type is not supported");
+    }
+}

@@ -1,0 +1,21 @@
+using System.Data;
+using RALDAZA.Common.Data.Bulk;
+
+namespace RALDAZA.Common.Data;
+
+internal static class BulkProviderFactory
+{
+    /// <summary>
+    /// Picks the bulk implementation from the connection's runtime type. Only MySqlConnector
+    /// connections are accepted; any other connection type throws NotSupportedException instead of
+    /// returning an error value.
+    /// </summary>
+    internal static IBulkProvider GetProvider(IDbConnection connection)
+    {
+        return connection switch
+        {
+            MySqlConnector.MySqlConnection mySqlConn => new MySqlBulkProvider(),
+            _ => throw new NotSupportedException("Provider not supported")
+        };
+    }
+}
