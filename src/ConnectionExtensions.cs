@@ -34,6 +34,17 @@ public static class ConnectionExtensions
             connection.Open();
     }
     /// <summary>
+    /// One row per column of tableName in the connection's current database, with COLUMN_NAME and
+    /// DATA_TYPE. It is read through a clone of the connection, so a transaction open on the given
+    /// connection does not stand in its way.
+    /// </summary>
+    public static async Task<DataTable> GetSchemaAsync(this IDbConnection connection, string tableName)
+    {
+        await using var schemaConnection = (DbConnection)((ICloneable)connection).Clone();
+        await schemaConnection.OpenAsync();
+        return await schemaConnection.GetSchemaAsync("Columns", new[] { null, connection.Database, tableName });
+    }
+    /// <summary>
     /// Builds one column per public property of T, in reflection order, and one row per item. An
     /// empty list gives a table with columns but no rows.
     /// </summary>

@@ -13,7 +13,7 @@ namespace RALDAZA.Common.Data.Bulk;
 /// Holds the shared schema check and value formatting. Bulk delete is unsupported unless a provider
 /// overrides it.
 /// </summary>
-internal abstract class BulkProviderBase :IBulkProvider
+internal abstract partial class BulkProviderBase :IBulkProvider
 {
     /// <summary>
     /// Returns the DataTable column names and, for each row, a literal "(v1,v2,...)" string in the
@@ -54,22 +54,6 @@ internal abstract class BulkProviderBase :IBulkProvider
         }
 
         return (listCols, listData)!;
-    }
-
-    /// <summary>
-    /// Makes a SQL literal. DBNull gives NULL, bool gives 1 or 0, DateTime gives a quoted
-    /// millisecond timestamp, and other values are quoted with \ doubled and ' doubled, so O'Brien
-    /// becomes 'O''Brien'.
-    /// </summary>
-    protected static string ColValue(Type dataType, object? rowValue)
-    {
-        return rowValue == DBNull.Value 
-            ? "NULL" 
-            : dataType == typeof(bool) 
-                ? ((bool)rowValue) ? "1" : "0"
-                : dataType == typeof(DateTime) 
-                    ? $"'{((DateTime)rowValue).ToString("yyyy-MM-dd HH:mm:ss.fff")}'"
-                    : $"'{rowValue?.ToString()?.Replace("\\", "\\\\").Replace("'", "''")}'";
     }
 
     public abstract Task<ErrorOr<Success>> BulkInsertAsync(IDbConnection connection, DataTable table, string tableName, int batchSize = 1000,

@@ -9,13 +9,8 @@ namespace RALDAZA.Common.Data.Bulk;
 /// Shared helpers for the provider classes. Values are turned into SQL literal text here rather
 /// than sent as parameters.
 /// </summary>
-internal abstract class BulkProviderBase : IBulkProvider
+internal abstract partial class BulkProviderBase : IBulkProvider
 {
-    // Abstract methods for provider-specific bulk operations
-    public abstract Task<ErrorOr<Success>> BulkInsertAsync(IDbConnection connection, DataTable table, string tableName, int batchSize = 1000, IDbTransaction? transaction = null, CancellationToken cancellationToken = default);
-    public abstract Task<ErrorOr<Success>> BulkMergeAsync(IDbConnection connection, DataTable table, string tableName, int batchSize = 1000, IDbTransaction? transaction = null, CancellationToken cancellationToken = default);
-    public abstract Task<ErrorOr<Success>> BulkDeleteAsync(IDbConnection connection, DataTable table, string tableName, List<string>? keyColumns, int batchSize = 1000, IDbTransaction? transaction = null, CancellationToken cancellationToken = default);
-
     // Protected method to extract column names from the DataTable
     protected static async Task<ErrorOr<List<string>>> GetColumnNamesAsync(IDbConnection connection, DataTable table, string tableName, bool isKey = false)
     {
@@ -45,31 +40,6 @@ internal abstract class BulkProviderBase : IBulkProvider
         // column reported by the database must also exist in the DataTable.
         if (isKey) columnNamesInDB = dbColumnNames; // Use the database column names for key columns
         return columnNamesInDB;
-    }
-
-    // Protected method to extract column names and row values from the DataTable
-    protected static async Task<ErrorOr<(List<string> ColumnNames, List<string> valRows)>> GetColumnNamesAndValues(IDbConnection connection, DataTable table, string tableName)
-    {
-        // Only columns that exist in both the DataTable and the database table are written.
-        // DataTable columns that have no match in the database are dropped silently.
-        var columnNamesResult = await GetColumnNamesAsync(connection, table, tableName);
-        // If the result is an error, return the error
-        if (columnNamesResult.IsError) return columnNamesResult.Errors;
-
-        var columnNamesInDB = columnNamesResult.Value;
-        var valRows = new List<string>(table.Rows.Count);
-
-        foreach (DataRow row in table.Rows)
-        {
-            // Each column name from the database list is used to index the DataTable column and
-            // the row value, so the name must resolve in the DataTable.
-            var vals = columnNamesInDB.Select(col => ColValue(table.Columns[col].DataType, row[col]));
-            // Each row becomes one parenthesised tuple, for example "(1,'a',NULL)", ready to be
-            // joined into a VALUES list.
-            valRows.Add("(" + string.Join(",", vals) + ")");
-        }
-
-        return (columnNamesInDB, valRows);
     }
 
     // Converts a column value to string with proper formatting based on its type
