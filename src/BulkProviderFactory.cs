@@ -6,8 +6,8 @@ namespace RALDAZA.Common.Data;
 internal static class BulkProviderFactory
 {
     /// <summary>
-    /// Picks the bulk implementation from the connection's runtime type. Only MySqlConnector
-    /// connections are accepted; any other connection type throws NotSupportedException instead of
+    /// Picks the bulk implementation from the connection's runtime type: MySqlConnector or
+    /// Microsoft.Data.SqlClient. Any other connection type throws NotSupportedException instead of
     /// returning an error value.
     /// </summary>
     internal static IBulkProvider GetProvider(IDbConnection connection)
@@ -15,6 +15,7 @@ internal static class BulkProviderFactory
         return connection switch
         {
             MySqlConnector.MySqlConnection mySqlConn => new MySqlBulkProvider(),
+            Microsoft.Data.SqlClient.SqlConnection sqlConn => new SqlBulkProvider(),
             _ => throw new NotSupportedException("Provider not supported")
         };
     }

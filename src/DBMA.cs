@@ -968,9 +968,7 @@ public sealed class DBMA : IDisposable
         }
         catch (Exception ex)
         {
-            // The message reads "GetOneAsync Failure" for this form too, so logs do not tell it
-            // apart from the form without output.
-            return ex.ToError("GetOneAsync Failure:" + storeName);
+            return ex.ToError("GetOneWithOutputAsync Failure:" + storeName);
         }
     }
 
@@ -1144,7 +1142,7 @@ public sealed class DBMA : IDisposable
         try
         {
             await connection.TryOpenAsync(cancellationToken);
-            using var reader = await connection.ExecuteReaderAsync(sql, param);
+            using var reader = await connection.ExecuteReaderAsync(sql, param, transaction);
             var dt = new DataTable();
             dt.Load(reader);
             return dt;

@@ -64,7 +64,7 @@ internal class MySqlBulkProvider : BulkProviderBase
         {
             // Any exception, including cancellation, comes back as an error value instead of being
             // thrown.
-            return ex.ToError($"BulkInsertAsync Failure: @tableName: {table} @batchSize: {batchSize} @transaction: {transaction != null}");
+            return ex.ToError($"BulkInsertAsync Failure: @tableName: {tableName} @batchSize: {batchSize} @transaction: {transaction != null}");
         }
     }
 
@@ -159,7 +159,7 @@ internal class MySqlBulkProvider : BulkProviderBase
         }
         catch (Exception ex)
         {
-            return ex.ToError($"BulkMergeAsync Failure: @tableName: {table} @batchSize: {batchSize} @transaction: {transaction != null}");
+            return ex.ToError($"BulkMergeAsync Failure: @tableName: {tableName} @batchSize: {batchSize} @transaction: {transaction != null}");
         }
     }
 
@@ -254,7 +254,7 @@ internal class MySqlBulkProvider : BulkProviderBase
         }
         catch (Exception ex)
         {
-            return ex.ToError($"BulkDeleteAsync Failure: @tableName: {table} @batchSize: {batchSize} @transaction: {transaction != null}");
+            return ex.ToError($"BulkDeleteAsync Failure: @tableName: {tableName} @batchSize: {batchSize} @transaction: {transaction != null}");
         }
     }
 

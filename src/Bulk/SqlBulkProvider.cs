@@ -24,14 +24,14 @@ internal class SqlBulkProvider : BulkProviderBase, IBulkProvider
             await connection.TryOpenAsync(cancellationToken);
 
             //Modify column naming to allow insertion of SQL reserved words
-            var colNames = table.Columns.Cast<DataColumn>().Select(c => c.ColumnName).ToList();
+            var columns = table.Columns.Cast<DataColumn>().Select(c => c.ColumnName).ToList();
             // Brackets let column names that are reserved words be used.
-            colNames = colNames.ConvertAll(c => $"[{c}]");
+            var colNames = columns.ConvertAll(c => $"[{c}]");
 
-            // Parameter names are built from the bracketed names, so column Id gives the parameter
-            // "@[Id]".
+            // Parameter names are built from the plain names, so column Id gives the parameter
+            // "@Id".
             var cmd = new SqlCommand($"INSERT INTO [{tableName}]({string.Join(",", colNames)}) " +
-                                     $"VALUES ({string.Join(",", colNames.Select(c => $"@{c}"))})", connection);
+                                     $"VALUES ({string.Join(",", columns.Select(c => $"@{c}"))})", connection);
             await using (cmd)
             {
 
@@ -39,11 +39,11 @@ internal class SqlBulkProvider : BulkProviderBase, IBulkProvider
                 cmd.CommandType = CommandType.Text;
 
                 //Create sql parameters
-                foreach (var col in colNames)
+                foreach (var col in columns)
                 {
                     // Every column is bound as NVarChar, so the server converts each value to the
-                    // column's real type.
-                    cmd.Parameters.Add($"@{col}", SqlDbType.NVarChar);
+                    // column's real type. The source column lets the adapter fill it from each row.
+                    cmd.Parameters.Add($"@{col}", SqlDbType.NVarChar, 0, col);
                 }
 
                 var procSql = new SqlDataAdapter
@@ -68,7 +68,7 @@ internal class SqlBulkProvider : BulkProviderBase, IBulkProvider
         }
         catch (Exception ex)
         {
-            return ex.ToError($"BulkInsertAsync Failure: @tableName: {table} @batchSize: {batchSize} @transaction: {transaction != null}");
+            return ex.ToError($"BulkInsertAsync Failure: @tableName: {tableName} @batchSize: {batchSize} @transaction: {transaction != null}");
         }
     }
 
@@ -122,11 +122,11 @@ internal class SqlBulkProvider : BulkProviderBase, IBulkProvider
             await connection.TryOpenAsync(cancellationToken);
 
             //Modify column naming to allow insertion of SQL reserved words
-            var colNames = table.Columns.Cast<DataColumn>().Select(c => c.ColumnName).ToList();
-            colNames = colNames.ConvertAll(c => $"[{c}]");
+            var columns = table.Columns.Cast<DataColumn>().Select(c => c.ColumnName).ToList();
+            var colNames = columns.ConvertAll(c => $"[{c}]");
 
             var cmd = new SqlCommand($"INSERT INTO [{tableName}]({string.Join(",", colNames)}) " +
-                                     $"VALUES ({string.Join(",", colNames.Select(c => $"@{c}"))})", connection);
+                                     $"VALUES ({string.Join(",", columns.Select(c => $"@{c}"))})", connection);
 
             await using (cmd)
             {
@@ -135,9 +135,9 @@ internal class SqlBulkProvider : BulkProviderBase, IBulkProvider
 
 
                 //Create sql parameters
-                foreach (var col in colNames)
+                foreach (var col in columns)
                 {
-                    cmd.Parameters.Add($"@{col}", SqlDbType.NVarChar);
+                    cmd.Parameters.Add($"@{col}", SqlDbType.NVarChar, 0, col);
                 }
 
                 var procSql = new SqlDataAdapter
@@ -159,7 +159,7 @@ internal class SqlBulkProvider : BulkProviderBase, IBulkProvider
         }
         catch (Exception ex)
         {
-            return ex.ToError($"BulkMergeAsync Failure: @tableName: {table} @batchSize: {batchSize} @transaction: {transaction != null}");
+            return ex.ToError($"BulkMergeAsync Failure: @tableName: {tableName} @batchSize: {batchSize} @transaction: {transaction != null}");
         }
     }
 
