@@ -31,7 +31,7 @@ public class InstanceTests
     public async Task AfterDisposeTheConnectionIsRebuiltFromTheDefault()
     {
         await PeopleTable("instance_dispose");
-        var db = new DBMA("[MYSQL]Server=127.0.0.1;Port=3307;Database=not_the_default");
+        var db = new DBMA("[MYSQL]Server=not-the-default;Database=not_the_default");
 
         db.Dispose();
         await db.OpenAsync();
