@@ -110,8 +110,9 @@ internal class SqlBulkProvider : BulkProviderBase, IBulkProvider
     }
 
     /// <summary>
-    /// It builds the same per-row INSERT as InternalBulkInsertAsync and has no update step, so
-    /// existing keys are not updated here.
+    /// Reads the table's primary key and, when the DataTable holds every key column, runs per row
+    /// an UPDATE of the row with that key, then the INSERT of InternalBulkInsertAsync if no row
+    /// was updated. Without a primary key, or when a key column is missing, it runs the INSERT alone.
     /// </summary>
     private async Task<ErrorOr<Success>> InternalBulkMergeAsync(SqlConnection connection, DataTable table, string tableName, 
         int batchSize = 1000, SqlTransaction? transaction = null, 
@@ -125,8 +126,35 @@ internal class SqlBulkProvider : BulkProviderBase, IBulkProvider
             var columns = table.Columns.Cast<DataColumn>().Select(c => c.ColumnName).ToList();
             var colNames = columns.ConvertAll(c => $"[{c}]");
 
-            var cmd = new SqlCommand($"INSERT INTO [{tableName}]({string.Join(",", colNames)}) " +
-                                     $"VALUES ({string.Join(",", columns.Select(c => $"@{c}"))})", connection);
+            // The key is read on the same transaction, as SqlClient refuses a command without it.
+            var keys = new List<string>();
+            var keyCmd = new SqlCommand("SELECT k.COLUMN_NAME FROM INFORMATION_SCHEMA.TABLE_CONSTRAINTS t " +
+                                        "JOIN INFORMATION_SCHEMA.KEY_COLUMN_USAGE k ON k.CONSTRAINT_SCHEMA = t.CONSTRAINT_SCHEMA AND k.CONSTRAINT_NAME = t.CONSTRAINT_NAME " +
+                                        "WHERE t.CONSTRAINT_TYPE = 'PRIMARY KEY' AND t.TABLE_NAME = @tableName", connection, transaction);
+            await using (keyCmd)
+            {
+                keyCmd.Parameters.AddWithValue("@tableName", tableName);
+                await using var reader = await keyCmd.ExecuteReaderAsync(cancellationToken);
+                while (await reader.ReadAsync(cancellationToken))
+                    keys.Add(reader.GetString(0));
+            }
+
+            var sql = $"INSERT INTO [{tableName}]({string.Join(",", colNames)}) " +
+                      $"VALUES ({string.Join(",", columns.Select(c => $"@{c}"))})";
+            if (keys.Count > 0 && keys.All(table.Columns.Contains))
+            {
+                var keyColumns = columns.Where(c => keys.Contains(c, StringComparer.OrdinalIgnoreCase)).ToList();
+                // An identity key cannot be set, so only the other columns are; a DataTable of key
+                // columns alone sets its keys.
+                var setColumns = columns.Except(keyColumns).ToList();
+                if (setColumns.Count == 0)
+                    setColumns = keyColumns;
+                // Either statement affects one row, so the count check below still holds.
+                sql = $"UPDATE [{tableName}] SET {string.Join(",", setColumns.Select(c => $"[{c}]=@{c}"))} " +
+                      $"WHERE {string.Join(" AND ", keyColumns.Select(c => $"[{c}]=@{c}"))}; IF @@ROWCOUNT = 0 {sql}";
+            }
+
+            var cmd = new SqlCommand(sql, connection);
 
             await using (cmd)
             {
