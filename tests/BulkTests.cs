@@ -1,4 +1,5 @@
 using System.Data;
+using System.Globalization;
 using Xunit;
 using static RALDAZA.Common.Data.Tests.Database;
 
@@ -51,6 +52,29 @@ public class BulkTests
             new Person { Id = 5, Name = null, Active = false },
             new Person { Id = 6, Name = "plain", Active = true, Born = born },
         }, rows, strict: true);
+    }
+
+    public class Priced
+    {
+        public int Id { get; set; }
+        public decimal Price { get; set; }
+        public byte[]? Data { get; set; }
+        public DateTime Made { get; set; }
+    }
+
+    [Fact]
+    public async Task NumbersDatesAndBytesAreWrittenAsTheyAreUnderAnotherCulture()
+    {
+        DBMA.ConnectionString = ConnectionString;
+        Ok(await DBMA.ExecRawAsync("DROP TABLE IF EXISTS bulk_culture; " +
+            "CREATE TABLE bulk_culture (Id INT PRIMARY KEY, Price DECIMAL(10,2) NOT NULL, Data BLOB NULL, Made DATETIME(3) NOT NULL)"));
+        var rows = new List<Priced> { new() { Id = 1, Price = 1234.5m, Data = new byte[] { 0, 1, 254, 255 }, Made = new DateTime(2026, 12, 14, 8, 30, 15, 250) } };
+
+        // Its decimal separator is not a dot and its calendar is not the Gregorian one.
+        CultureInfo.CurrentCulture = new CultureInfo("fa-IR");
+        Ok(await DBMA.BulkInsertAsync(rows, "bulk_culture"));
+
+        Assert.Equivalent(rows, Ok(await DBMA.ExecRawListAsync<Priced>("SELECT * FROM bulk_culture")), strict: true);
     }
 
     [Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Threading;
@@ -322,8 +323,8 @@ internal class MySqlBulkProvider : BulkProviderBase
 
     /// <summary>
     /// Turns a cell into the value bound for MySQL. DBNull stays NULL, bool becomes 1 or 0,
-    /// DateTime becomes a millisecond-precision string and everything else is sent as its string
-    /// form.
+    /// DateTime becomes a millisecond-precision Gregorian string, a byte array is sent as it is
+    /// and everything else as its invariant-culture string form, so 3.5 never goes as "3,5".
     /// </summary>
     private static object ParameterValue(Type dataType, object rowValue)
     {
@@ -332,7 +333,9 @@ internal class MySqlBulkProvider : BulkProviderBase
         if (dataType == typeof(bool))
             return (bool)rowValue ? 1 : 0;
         if (dataType == typeof(DateTime))
-            return ((DateTime)rowValue).ToString("yyyy-MM-dd HH:mm:ss.fff");
-        return rowValue.ToString() ?? string.Empty;
+            return ((DateTime)rowValue).ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
+        if (rowValue is byte[])
+            return rowValue;
+        return Convert.ToString(rowValue, CultureInfo.InvariantCulture) ?? string.Empty;
     }
 }
