@@ -81,6 +81,7 @@ internal class MySqlBulkProvider : BulkProviderBase
         {
             if (transaction == null)
             {
+                await mySqlCnn.TryOpenAsync(cancellationToken);
                 await using var mySqlTrans =
                     await mySqlCnn.BeginTransactionAsync(cancellationToken);
 
@@ -172,6 +173,7 @@ internal class MySqlBulkProvider : BulkProviderBase
         {
             if (transaction == null)
             {
+                await mySqlCnn.TryOpenAsync(cancellationToken);
                 await using var mySqlTrans =
                     await mySqlCnn.BeginTransactionAsync(cancellationToken);
 
@@ -269,6 +271,7 @@ internal class MySqlBulkProvider : BulkProviderBase
         {
             if (transaction == null)
             {
+                await mySqlCnn.TryOpenAsync(cancellationToken);
                 await using var mySqlTrans =
                     await mySqlCnn.BeginTransactionAsync(cancellationToken);
 

@@ -83,6 +83,7 @@ internal class SqlBulkProvider : BulkProviderBase, IBulkProvider
         {
             if (transaction == null)
             {
+                await sqlCnn.TryOpenAsync(cancellationToken);
                 await using var sqlTrans =
                     (SqlTransaction)await sqlCnn.BeginTransactionAsync(cancellationToken);
 
@@ -201,6 +202,7 @@ internal class SqlBulkProvider : BulkProviderBase, IBulkProvider
         {
             if (transaction == null)
             {
+                await sqlCnn.TryOpenAsync(cancellationToken);
                 await using var sqlTrans =
                     (SqlTransaction)await sqlCnn.BeginTransactionAsync(cancellationToken);
 
