@@ -11,7 +11,7 @@ namespace RALDAZA.Common.Data.Bulk;
 
 /// <summary>
 /// Inserts DataTable rows into SQL Server through a SqlDataAdapter, which runs one parameterized
-/// INSERT per row.
+/// INSERT per row and sends batchSize of them a round trip.
 /// </summary>
 internal class SqlBulkProvider : BulkProviderBase, IBulkProvider
 {
@@ -46,9 +46,13 @@ internal class SqlBulkProvider : BulkProviderBase, IBulkProvider
                     cmd.Parameters.Add($"@{col}", SqlDbType.NVarChar, 0, col);
                 }
 
+                // The adapter sends batchSize rows a round trip; batching needs a command that
+                // writes nothing back to the row.
+                cmd.UpdatedRowSource = UpdateRowSource.None;
                 var procSql = new SqlDataAdapter
                 {
-                    InsertCommand = cmd
+                    InsertCommand = cmd,
+                    UpdateBatchSize = batchSize
                 };
 
                 // The adapter sends only rows whose state is Added. Rows in any other state are
@@ -169,9 +173,11 @@ internal class SqlBulkProvider : BulkProviderBase, IBulkProvider
                     cmd.Parameters.Add($"@{col}", SqlDbType.NVarChar, 0, col);
                 }
 
+                cmd.UpdatedRowSource = UpdateRowSource.None;
                 var procSql = new SqlDataAdapter
                 {
-                    InsertCommand = cmd
+                    InsertCommand = cmd,
+                    UpdateBatchSize = batchSize
                 };
 
                 var err = procSql.Update(table);
