@@ -575,12 +575,12 @@ public sealed class DBMA : IDisposable
             var dynParams = ToPrefixedParameters(parameters);
             // DbType.Object leaves the output type to the driver; Get then converts the value to
             // TOut, and a value that cannot be converted ends up in the catch as an Error.
-            dynParams.Add("p" + outVarName, dbType: DbType.Object, direction: ParameterDirection.Output);
+            dynParams.Add(PrefixVariable + outVarName, dbType: DbType.Object, direction: ParameterDirection.Output);
             await connection.TryOpenAsync(cancellationToken);
             await connection.ExecuteAsync(storeName, dynParams, transaction, commandType: CommandType.StoredProcedure);
             // Output values are filled in only after the command has run, so this read must stay
             // after ExecuteAsync.
-            return dynParams.Get<TOut>("p" + outVarName);
+            return dynParams.Get<TOut>(PrefixVariable + outVarName);
         }
         catch (Exception ex)
         {
@@ -703,13 +703,13 @@ public sealed class DBMA : IDisposable
         try
         {
             var dynParams = ToPrefixedParameters(parameters);
-            dynParams.Add("p" + outVarName, dbType: DbType.Object, direction: ParameterDirection.Output);
+            dynParams.Add(PrefixVariable + outVarName, dbType: DbType.Object, direction: ParameterDirection.Output);
             await connection.TryOpenAsync(cancellationToken);
             using var reader = await connection.ExecuteReaderAsync(storeName, dynParams, transaction, commandType: CommandType.StoredProcedure);
             var dt = new DataTable();
             dt.Load(reader);
             // This must stay after dt.Load, for the reason given above.
-            var res = dynParams.Get<TOut>("p" + outVarName);
+            var res = dynParams.Get<TOut>(PrefixVariable + outVarName);
             return new ResultWithOutput<DataTable, TOut>(dt, res);
         }
         catch (Exception ex)
@@ -830,12 +830,12 @@ public sealed class DBMA : IDisposable
         try
         {
             var dynParams = ToPrefixedParameters(parameters);
-            dynParams.Add("p" + outVarName, dbType: DbType.Object, direction: ParameterDirection.Output);
+            dynParams.Add(PrefixVariable + outVarName, dbType: DbType.Object, direction: ParameterDirection.Output);
             await connection.TryOpenAsync(cancellationToken);
             var result = await connection.QueryAsync<TResult>(storeName, dynParams, transaction, commandType: CommandType.StoredProcedure);
             // Read after QueryAsync has returned its rows, which is when the output value is
             // available.
-            var res = dynParams.Get<TOut>("p" + outVarName);
+            var res = dynParams.Get<TOut>(PrefixVariable + outVarName);
             return new ResultWithOutput<List<TResult>, TOut>(result.ToList(), res);
         }
         catch (Exception ex)
@@ -958,11 +958,11 @@ public sealed class DBMA : IDisposable
         try
         {
             var dynParams = ToPrefixedParameters(parameters);
-            dynParams.Add("p" + outVarName, dbType: DbType.Object, direction: ParameterDirection.Output);
+            dynParams.Add(PrefixVariable + outVarName, dbType: DbType.Object, direction: ParameterDirection.Output);
             await connection.TryOpenAsync(cancellationToken);
             var result = await connection.QueryFirstOrDefaultAsync<TResult>(storeName, dynParams, transaction, commandType: CommandType.StoredProcedure);
             // Read after the query has returned, which is when the output value is filled in.
-            var res = dynParams.Get<TOut>("p" + outVarName);
+            var res = dynParams.Get<TOut>(PrefixVariable + outVarName);
             return new ResultWithOutput<TResult, TOut>(result, res);
 
         }
