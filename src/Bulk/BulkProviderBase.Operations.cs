@@ -47,9 +47,9 @@ internal abstract partial class BulkProviderBase :IBulkProvider
         List<string> listCols = table.Columns.Cast<DataColumn>().Select(c => c.ColumnName).ToList();
 
         List<string> listData = new List<string>();
-        foreach (DataRow roww in table.Rows)
+        foreach (DataRow row in table.Rows)
         {
-            List<string> listValue = listCols.Select(col => ColValue(table.Columns[col].DataType, roww[col])).ToList();
+            List<string> listValue = listCols.Select(col => ColValue(table.Columns[col].DataType, row[col])).ToList();
             listData.Add($"({string.Join(",", listValue)})");
         }
 

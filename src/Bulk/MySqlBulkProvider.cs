@@ -101,9 +101,9 @@ internal class MySqlBulkProvider : BulkProviderBase
 
             // A transaction from another provider cannot be enlisted on a MySqlConnection, so it
             // is turned down.
-            if (transaction is MySqlTransaction bulkSql)
+            if (transaction is MySqlTransaction mySqlTransaction)
             {
-                return await InternalBulkInsertAsync(mySqlCnn, table, tableName, batchSize, bulkSql, cancellationToken);
+                return await InternalBulkInsertAsync(mySqlCnn, table, tableName, batchSize, mySqlTransaction, cancellationToken);
             }
 
             return Error.Failure("BulkInsertAsync Failure", "Transaction and Connection type mismatched");
@@ -189,9 +189,9 @@ internal class MySqlBulkProvider : BulkProviderBase
                 return Result.Success;
             }
 
-            if (transaction is MySqlTransaction bulkSql)
+            if (transaction is MySqlTransaction mySqlTransaction)
             {
-                return await InternalBulkMergeAsync(mySqlCnn, table, tableName, batchSize, bulkSql, cancellationToken);
+                return await InternalBulkMergeAsync(mySqlCnn, table, tableName, batchSize, mySqlTransaction, cancellationToken);
             }
 
             return Error.Failure("BulkMergeAsync Failure", "Transaction and Connection type mismatched");
@@ -287,9 +287,9 @@ internal class MySqlBulkProvider : BulkProviderBase
                 return Result.Success;
             }
 
-            if (transaction is MySqlTransaction bulkSql)
+            if (transaction is MySqlTransaction mySqlTransaction)
             {
-                return await InternalBulkDeleteMySqlAsync(mySqlCnn, table, tableName, keyColumns, batchSize, bulkSql, cancellationToken);
+                return await InternalBulkDeleteMySqlAsync(mySqlCnn, table, tableName, keyColumns, batchSize, mySqlTransaction, cancellationToken);
             }
 
             return Error.Failure("BulkDeleteAsync Failure", "Transaction and Connection type mismatched");

@@ -49,7 +49,7 @@ internal class SqlBulkProvider : BulkProviderBase, IBulkProvider
                 // The adapter sends batchSize rows a round trip; batching needs a command that
                 // writes nothing back to the row.
                 cmd.UpdatedRowSource = UpdateRowSource.None;
-                var procSql = new SqlDataAdapter
+                var adapter = new SqlDataAdapter
                 {
                     InsertCommand = cmd,
                     UpdateBatchSize = batchSize
@@ -57,9 +57,9 @@ internal class SqlBulkProvider : BulkProviderBase, IBulkProvider
 
                 // The adapter sends only rows whose state is Added. Rows in any other state are
                 // skipped and so make the count differ from Rows.Count.
-                var err = procSql.Update(table);
+                var updatedRows = adapter.Update(table);
                 //Check number of rows affected
-                var isProcessed = !table.GetErrors().Any() && err == table.Rows.Count;
+                var isProcessed = !table.GetErrors().Any() && updatedRows == table.Rows.Count;
 
                 if (isProcessed)
                     return Result.Success;
@@ -67,7 +67,7 @@ internal class SqlBulkProvider : BulkProviderBase, IBulkProvider
                 // Row errors set by the adapter stay on the DataTable after this returns.
                 return Error.Failure(
                     $"UpdateRow Insert Failure: @tableName: {tableName} RowError: {string.Join(",", table.GetErrors().Select(x => x.RowError))}", 
-                    $"Updated {err} rows out of {table.Rows.Count}");
+                    $"Updated {updatedRows} rows out of {table.Rows.Count}");
             }
         }
         catch (Exception ex)
@@ -103,9 +103,9 @@ internal class SqlBulkProvider : BulkProviderBase, IBulkProvider
                 return Result.Success;
             }
 
-            if (transaction is SqlTransaction bulkSql)
+            if (transaction is SqlTransaction sqlTransaction)
             {
-                return await InternalBulkInsertAsync(sqlCnn, table, tableName, batchSize, bulkSql, cancellationToken);
+                return await InternalBulkInsertAsync(sqlCnn, table, tableName, batchSize, sqlTransaction, cancellationToken);
             }
 
             return Error.Failure("BulkInsertAsync Failure", "Transaction and Connection type mismatched");
@@ -174,22 +174,22 @@ internal class SqlBulkProvider : BulkProviderBase, IBulkProvider
                 }
 
                 cmd.UpdatedRowSource = UpdateRowSource.None;
-                var procSql = new SqlDataAdapter
+                var adapter = new SqlDataAdapter
                 {
                     InsertCommand = cmd,
                     UpdateBatchSize = batchSize
                 };
 
-                var err = procSql.Update(table);
+                var updatedRows = adapter.Update(table);
                 //Check number of rows affected
-                var isProcessed = !table.GetErrors().Any() && err == table.Rows.Count;
+                var isProcessed = !table.GetErrors().Any() && updatedRows == table.Rows.Count;
 
                 if (isProcessed)
                     return Result.Success;
 
                 return Error.Failure(
                     $"UpdateRow Insert Failure: @tableName: {tableName} RowError: {string.Join(",", table.GetErrors().Select(x => x.RowError))}", 
-                    $"Updated {err} rows out of {table.Rows.Count}");
+                    $"Updated {updatedRows} rows out of {table.Rows.Count}");
             }
         }
         catch (Exception ex)
@@ -224,9 +224,9 @@ internal class SqlBulkProvider : BulkProviderBase, IBulkProvider
                 return Result.Success;
             }
 
-            if (transaction is SqlTransaction bulkSql)
+            if (transaction is SqlTransaction sqlTransaction)
             {
-                return await InternalBulkMergeAsync(sqlCnn, table, tableName, batchSize, bulkSql, cancellationToken);
+                return await InternalBulkMergeAsync(sqlCnn, table, tableName, batchSize, sqlTransaction, cancellationToken);
             }
 
             return Error.Failure("BulkMergeAsync Failure", "Transaction and Connection type mismatched");
