@@ -14,8 +14,8 @@ internal static class BulkProviderFactory
     {
         return connection switch
         {
-            MySqlConnector.MySqlConnection mySqlConn => new MySqlBulkProvider(),
-            Microsoft.Data.SqlClient.SqlConnection sqlConn => new SqlBulkProvider(),
+            MySqlConnector.MySqlConnection => new MySqlBulkProvider(),
+            Microsoft.Data.SqlClient.SqlConnection => new SqlBulkProvider(),
             _ => throw new NotSupportedException("Provider not supported")
         };
     }

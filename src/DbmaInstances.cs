@@ -274,7 +274,7 @@ namespace RALDAZA.Common.Data
             {
                 // No table name goes into this message, so the destination can only be found from
                 // the inner error.
-                return ex.ToError($"Instance.BulkMergeAsync Failure");
+                return ex.ToError("Instance.BulkMergeAsync Failure");
             }
         }
 
@@ -301,7 +301,7 @@ namespace RALDAZA.Common.Data
             }
             catch (Exception ex)
             {
-                return ex.ToError($"Instance.BulkMergeAsync Failure");
+                return ex.ToError("Instance.BulkMergeAsync Failure");
             }
         }
 
@@ -325,7 +325,7 @@ namespace RALDAZA.Common.Data
             }
             catch (Exception ex)
             {
-                return ex.ToError($"Instance.BulkInsertAsync Failure");
+                return ex.ToError("Instance.BulkInsertAsync Failure");
             }
         }
 
@@ -350,7 +350,7 @@ namespace RALDAZA.Common.Data
             }
             catch (Exception ex)
             {
-                return ex.ToError($"Instance.BulkInsertAsync Failure");
+                return ex.ToError("Instance.BulkInsertAsync Failure");
             }
         }
 
@@ -374,7 +374,7 @@ namespace RALDAZA.Common.Data
             }
             catch (Exception ex)
             {
-                return ex.ToError($"Instance.BulkDeleteAsync Failure");
+                return ex.ToError("Instance.BulkDeleteAsync Failure");
             }
         }
 
@@ -400,7 +400,7 @@ namespace RALDAZA.Common.Data
             }
             catch (Exception ex)
             {
-                return ex.ToError($"Instance.BulkDeleteAsync Failure");
+                return ex.ToError("Instance.BulkDeleteAsync Failure");
             }
         }
 
@@ -424,7 +424,7 @@ namespace RALDAZA.Common.Data
             }
             catch (Exception ex)
             {
-                return ex.ToError($"Instance.ExecRawAsync Failure");
+                return ex.ToError("Instance.ExecRawAsync Failure");
             }
         }
 
@@ -445,7 +445,7 @@ namespace RALDAZA.Common.Data
             }
             catch (Exception ex)
             {
-                return ex.ToError($"Instance.ExecRawDataTableAsync Failure");
+                return ex.ToError("Instance.ExecRawDataTableAsync Failure");
             }
         }
 
@@ -468,7 +468,7 @@ namespace RALDAZA.Common.Data
             }
             catch (Exception ex)
             {
-                return ex.ToError($"Instance.ExecRawListAsync Failure");
+                return ex.ToError("Instance.ExecRawListAsync Failure");
             }
         }
 
@@ -491,7 +491,7 @@ namespace RALDAZA.Common.Data
             }
             catch (Exception ex)
             {
-                return ex.ToError($"Instance.ExecRawOneAsync Failure");
+                return ex.ToError("Instance.ExecRawOneAsync Failure");
             }
         }
 
@@ -513,7 +513,7 @@ namespace RALDAZA.Common.Data
             }
             catch (Exception ex)
             {
-                return ex.ToError($"Instance.ExecRawScalarAsync Failure");
+                return ex.ToError("Instance.ExecRawScalarAsync Failure");
             }
         }
     }

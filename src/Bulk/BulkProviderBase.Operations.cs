@@ -53,7 +53,7 @@ internal abstract partial class BulkProviderBase :IBulkProvider
             listData.Add($"({string.Join(",", listValue)})");
         }
 
-        return (listCols, listData)!;
+        return (listCols, listData);
     }
 
     public abstract Task<ErrorOr<Success>> BulkInsertAsync(IDbConnection connection, DataTable table, string tableName, int batchSize = 1000,

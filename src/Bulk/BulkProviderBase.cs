@@ -64,25 +64,21 @@ internal abstract partial class BulkProviderBase : IBulkProvider
                     // All integer types are widened to Int64 and written in invariant culture, so
                     // no group separators appear. Values that do not fit in Int64 end up in the
                     // catch block and are written as NULL.
-                    var intStr = Convert.ToInt64(value).ToString(CultureInfo.InvariantCulture);
-                    return intStr;
+                    return Convert.ToInt64(value).ToString(CultureInfo.InvariantCulture);
                 case TypeCode.Single:
                 case TypeCode.Double:
                 case TypeCode.Decimal:
                     // Invariant culture makes the decimal separator a dot whatever the machine
                     // locale, for example 3.5 rather than 3,5.
-                    var floatStr = Convert.ToDouble(value).ToString(CultureInfo.InvariantCulture);
-                    return floatStr;
+                    return Convert.ToDouble(value).ToString(CultureInfo.InvariantCulture);
                 case TypeCode.DateTime:
                     // Dates are written without milliseconds or a time zone, so sub-second parts
                     // are dropped.
-                    var dateStr = $"'{Convert.ToDateTime(value):yyyy-MM-dd HH:mm:ss}'";
-                    return dateStr;
+                    return $"'{Convert.ToDateTime(value):yyyy-MM-dd HH:mm:ss}'";
                 default:
                     // Quotes are doubled so the literal ends only at its closing quote, whatever the server's sql_mode
-                    var strippedVal = Convert.ToString(value)!.Replace("\\", "\\\\").Replace("'", "''");
-                    var quotedStr = $"'{strippedVal}'";
-                    return quotedStr;
+                    var escapedVal = Convert.ToString(value)!.Replace("\\", "\\\\").Replace("'", "''");
+                    return $"'{escapedVal}'";
             }
         }
         catch

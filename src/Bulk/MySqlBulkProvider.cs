@@ -244,9 +244,7 @@ internal class MySqlBulkProvider : BulkProviderBase
                 var batch = AddBatchParameters(cmd, table, keyNames, i, batchSize);
                 // With keys (a,b) and two rows this gives WHERE (`a`,`b`) IN
                 // ((@p0_0,@p0_1),(@p1_0,@p1_1)).
-                var sql = new StringBuilder($"DELETE FROM `{tableName}` WHERE ({string.Join(",", keyColumns)}) IN ({string.Join(",", batch)})");
-
-                cmd.CommandText = sql.ToString();
+                cmd.CommandText = $"DELETE FROM `{tableName}` WHERE ({string.Join(",", keyColumns)}) IN ({string.Join(",", batch)})";
                 if (transaction != null) cmd.Transaction = transaction;
                 cmd.CommandType = CommandType.Text;
 
