@@ -28,6 +28,28 @@ public class InstanceTests
     }
 
     [Fact]
+    public async Task SyncRollBackUndoesAndCommitKeepsTheWorkThenCloseClosesTheConnection()
+    {
+        var table = await PeopleTable("instance_sync");
+        var count = $"SELECT COUNT(*) FROM `{table}`";
+        var insert = $"INSERT INTO `{table}` (Id, Name) VALUES (@Id, @Name)";
+        using var db = new DBMA();
+
+        db.Begin();
+        Ok(await db.ExecRawAsync(insert, new { Id = 1, Name = "Ann" }));
+        db.RollBack();
+        Assert.Equal(0L, Ok(await DBMA.ExecRawScalarAsync<long>(count)));
+
+        db.Begin();
+        Ok(await db.ExecRawAsync(insert, new { Id = 2, Name = "Ben" }));
+        db.Commit();
+        Assert.Equal(1L, Ok(await DBMA.ExecRawScalarAsync<long>(count)));
+
+        db.Close();
+        Assert.Equal(System.Data.ConnectionState.Closed, db.Connection!.State);
+    }
+
+    [Fact]
     public async Task AfterDisposeTheConnectionIsRebuiltFromTheDefault()
     {
         await PeopleTable("instance_dispose");
